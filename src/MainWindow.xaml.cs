@@ -281,6 +281,29 @@ public partial class MainWindow : Window
             OpenPath(workbookPath);
     }
 
+    /// <summary>
+    /// Runs work on a new single-threaded-apartment thread, as Excel automation wants, and hands
+    /// back its result, or its exception to the awaiting caller.
+    /// </summary>
+    private static Task<T> RunOnWorkerThread<T>(Func<T> work)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                done.SetResult(work());
+            }
+            catch (Exception ex)
+            {
+                done.SetException(ex);
+            }
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return done.Task;
+    }
+
     private void ShowInfo()
     {
         string intro = AppResources.bU();
