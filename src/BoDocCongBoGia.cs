@@ -27,14 +27,14 @@ public static class BoDocCongBoGia
     private const string ChuHangTieuDe = "-0123456789";
 
     private static readonly Cot[] CotThuong = [Cot.Group, Cot.Name, Cot.Unit, Cot.Standard, Cot.Spec, Cot.Manufacturer, Cot.Origin, Cot.Condition, Cot.Transport, Cot.Note, Cot.Region];
-    private static readonly Regex NhuTren = new(@"^\s*[\d\.,]+\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex NhuTren = new(@"^\s*(nt|như trên|[""“”])\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex DongGhiChu = new(@"^(?!\d)[A-Za-zÀ-ỹ ,\-&/.()]+\.?$", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex CotVung = new(@"^(\d+)\s*/\s*(Ni{1,3}V?)\s*/\s*(\d+)\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly (string v, Cot c)[] TuKhoaCot =
     {
-        ("stt", Cot.Index), ("nhóm", Cot.Group), ("tên", Cot.Name), ("vật liệu", Cot.Name), ("đvt", Cot.Unit), ("đơn vị", Cot.Unit),
-        ("tiêu chuẩn", Cot.Standard), ("quy cách", Cot.Spec), ("hãng", Cot.Manufacturer), ("xuất xứ", Cot.Origin), ("điều kiện", Cot.Condition),
-        ("vận chuyển", Cot.Transport), ("ghi chú", Cot.Note), ("khu vực", Cot.Region), ("đồng đơn vị", Cot.Price), ("đồng/đơn vị", Cot.Price),
+        ("stt", Cot.Index), ("nhóm", Cot.Group), ("tên", Cot.Name), ("vật liệu", Cot.Name), ("đồng đơn vị", Cot.Price), ("đồng/đơn vị", Cot.Price),
+        ("đvt", Cot.Unit), ("đơn vị", Cot.Unit), ("tiêu chuẩn", Cot.Standard), ("quy cách", Cot.Spec), ("hãng", Cot.Manufacturer), ("xuất xứ", Cot.Origin),
+        ("điều kiện", Cot.Condition), ("vận chuyển", Cot.Transport), ("ghi chú", Cot.Note), ("khu vực", Cot.Region),
     };
     private static readonly Regex TienTo = new(@"^([—\-–]\s*)?\((?![0-9])(?![A-Z][a-z]+,)[^)]{2,}\)\.?$", RegexOptions.Compiled);
     private static readonly Regex Muc = new(@"^([—\-–]\s*)?(Nh(\((?![0-9])|…|\.\.\.)[^)]*\))$", RegexOptions.Compiled);
@@ -713,6 +713,8 @@ public static class BoDocCongBoGia
             int t = mep.FindIndex(x => Math.Abs(x - d.Trai) < 3);
             if (t >= 0 && t + 1 < mep.Count && Math.Abs(mep[t + 1] - d.Phai) < 3)
                 ketQua.Add(d with { Trai = mep[t], Phai = mep[t + 1] });
+            else
+                return null;
         }
         return !ketQua.Any(c => c.Loai == Cot.Name) || !ketQua.Any(c => c.Loai == Cot.Price) ? null : ketQua;
     }
