@@ -28,6 +28,17 @@ public class CapNhatGiaExcelTests
     }
 
     [Fact]
+    public void RegionalPriceOfTheChosenRegionIsLookedUp()
+    {
+        var doc = new KetQuaDoc { SoVung = 2 };
+        doc.Dong.Add(new DongGia { Name = "Đá 1x2", UnitOfMeasure = "m3", Price = 400_000, GiaVung = [null, 380_000], Trang = 2 });
+        var sources = CapNhatGiaExcel.SortSources([(doc, "vung.pdf")]);
+
+        Assert.Equal(380_000, CapNhatGiaExcel.LookupPrice(CapNhatGiaExcel.BuildPriceTable(sources, 1), "Đá 1x2", "m3", out _, out var source));
+        Assert.Equal("vung" + AppResources.BD() + "2" + AppResources.Bd() + "2", source);
+    }
+
+    [Fact]
     public void WorkbookUpdateStopsWithoutExcel()
     {
         Assert.False(CapNhatGiaExcel.CoExcel);
