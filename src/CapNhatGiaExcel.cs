@@ -279,7 +279,7 @@ public static class CapNhatGiaExcel
         var seen = new HashSet<string>();
         for (var row = dataStart; row <= lastRow; row++)
         {
-            var name = CellText(row, sttColumn).Trim();
+            var name = CellText(row, descriptionColumn > 0 ? descriptionColumn : sttColumn).Trim();
             if (name.Length == 0) continue;
             var unit = unitColumn > 0 ? CellText(row, unitColumn).Trim() : AppResources.c();
             // When the sheet has a unit column, rows with a blank unit are treated as headings and
