@@ -6,8 +6,8 @@ namespace TraGiaVatLieu;
 /// <summary>Một bảng tra đã nạp, có thể gộp từ vài file.</summary>
 public sealed class BangTra
 {
-    /// <summary>Tên hàng → danh sách (Gia, Nguon, Vung, Chi, GheBan).</summary>
-    internal Dictionary<string, List<(string Gia, long Nguon, int Vung, int Chi, bool GheBan)>> EntriesByFile { get; } = new(StringComparer.Ordinal);
+    /// <summary>Tên hàng → danh sách (DonVi, Gia, Nguon, Trang, TheoVung).</summary>
+    internal Dictionary<string, List<(string DonVi, long Gia, int Nguon, int Trang, bool TheoVung)>> EntriesByName { get; } = new(StringComparer.Ordinal);
     /// <summary>Tên các file nguồn đã gộp vào.</summary>
     internal List<string> TenFile { get; } = new();
 

@@ -59,8 +59,8 @@ public static class CapNhatGiaExcel
                 if (price is not long value || value <= 0L) continue;
                 var name = NormalizeItemName(row.Name);
                 if (name.Length == 0) continue;
-                if (!table.EntriesByFile.TryGetValue(name, out var entries))
-                    table.EntriesByFile[name] = entries = new List<(string, long, int, int, bool)>();
+                if (!table.EntriesByName.TryGetValue(name, out var entries))
+                    table.EntriesByName[name] = entries = new List<(string, long, int, int, bool)>();
                 entries.Add((NormalizeUnit(row.UnitOfMeasure), value, fileIndex, row.Trang, isRegional));
             }
             fileIndex++;
@@ -72,26 +72,26 @@ public static class CapNhatGiaExcel
     {
         hasMultiplePrices = false;
         source = AppResources.c();
-        if (!table.EntriesByFile.TryGetValue(NormalizeItemName(itemName), out var entries))
+        if (!table.EntriesByName.TryGetValue(NormalizeItemName(itemName), out var entries))
             return null;
         var normalizedUnit = NormalizeUnit(unit);
         // An empty unit on either side matches any unit, so rows without a unit still find a
         // price.
-        var matches = entries.Where(x => normalizedUnit.Length == 0 || x.Item1.Length == 0 || x.Item1 == normalizedUnit).ToList();
+        var matches = entries.Where(x => normalizedUnit.Length == 0 || x.DonVi.Length == 0 || x.DonVi == normalizedUnit).ToList();
         if (matches.Count == 0)
             return null;
         // Only entries from the lowest file index are used, and the sorted source order makes that
         // the newest bulletin; within that file the cheapest price wins.
-        var firstFile = matches.Min(x => x.Item3);
-        var inFirstFile = matches.Where(x => x.Item3 == firstFile).ToList();
+        var firstFile = matches.Min(x => x.Nguon);
+        var inFirstFile = matches.Where(x => x.Nguon == firstFile).ToList();
         // The flag is raised only when the chosen file itself lists differing prices, not when
         // older files disagree.
-        hasMultiplePrices = inFirstFile.Select(x => x.Item2).Distinct().Count() > 1;
-        var best = inFirstFile.MinBy(x => x.Item2);
-        var origin = $"{table.TenFile[best.Item3]}{AppResources.BD()}{best.Item4}";
-        var region = best.Item5 ? $"{AppResources.Bd()}{table.Vung + 1}" : AppResources.c();
+        hasMultiplePrices = inFirstFile.Select(x => x.Gia).Distinct().Count() > 1;
+        var best = inFirstFile.MinBy(x => x.Gia);
+        var origin = $"{table.TenFile[best.Nguon]}{AppResources.BD()}{best.Trang}";
+        var region = best.TheoVung ? $"{AppResources.Bd()}{table.Vung + 1}" : AppResources.c();
         source = origin + region;
-        return best.Item2;
+        return best.Gia;
     }
 
     public static string NormalizeItemName(string s)
