@@ -258,9 +258,9 @@ public static class BoDocCongBoGia
                 ketQua.SoTrangCoBang++;
         }
         ketQua.SoVung = ngucanh.VariantCount;
-        (ketQua.Period, ketQua.Signer) = NhanKy(ketQua.TieuDe + " " + ketQua.Subtitle);
+        (ketQua.Period, ketQua.PeriodText) = NhanKy(ketQua.TieuDe + " " + ketQua.Subtitle);
         if (ketQua.Period == null)
-            (ketQua.Period, ketQua.Signer) = NhanKy(System.IO.Path.GetFileNameWithoutExtension(duongDan));
+            (ketQua.Period, ketQua.PeriodText) = NhanKy(System.IO.Path.GetFileNameWithoutExtension(duongDan));
         try
         {
             DocumentInformation info = tai.Information;

@@ -220,13 +220,13 @@ public partial class MainWindow : Window
         string sourceList = string.Join(AppResources.al(), sources.Select((s, i) =>
         {
             string head = $"{AppResources.cY()}{i + 1}{AppResources.cy()}{Path.GetFileName(s.Item2)}";
-            // An empty signer gets a placeholder text instead of a blank.
-            string signer = s.Item1.Signer.Length > 0 ? AppResources.cz() + s.Item1.Signer : AppResources.cZ();
+            // An empty period gets a placeholder text instead of a blank.
+            string period = s.Item1.PeriodText.Length > 0 ? AppResources.cz() + s.Item1.PeriodText : AppResources.cZ();
             DateTimeOffset? pdfDate = s.Item1.NgayPdf;
             string date = pdfDate.HasValue
                 ? $"{AppResources.DA()}{pdfDate.Value.ToString(AppResources.Cp())}"
                 : AppResources.c();
-            return head + signer + date + (sources.Count > 1 && i == 0 ? AppResources.Da() : AppResources.c());
+            return head + period + date + (sources.Count > 1 && i == 0 ? AppResources.Da() : AppResources.c());
         }));
         string regionNote = hasRegions
             ? $"{AppResources.DL()}{sourceIndex + 1}{AppResources.bB()}"

@@ -48,7 +48,7 @@ public sealed class KetQuaDoc
     public string TieuDe { get; set; } = "";
     public string Subtitle { get; set; } = "";
     public int? Period { get; set; }
-    public string Signer { get; set; } = "";
+    public string PeriodText { get; set; } = "";
     public DateTimeOffset? NgayPdf { get; set; }
     /// <summary>
     /// Pages that contained a price table, at most SoTrang.
