@@ -112,7 +112,7 @@ public static class BoDocCongBoGia
     }
 
     /// <summary>
-    /// Sorts lines by position and merges those within KhongGom (1.5) of a cluster's running mean.
+    /// Sorts lines by position and merges those within KhoangGom (1.5) of a cluster's running mean.
     /// For example, 100.0 and 100.8 give a mean of 100.4, and then 101.9 still joins because it is
     /// exactly 1.5 away.
     /// </summary>
@@ -257,7 +257,7 @@ public static class BoDocCongBoGia
             if (DocTrang(trang, so, ngucanh, ketQua.Dong))
                 ketQua.SoTrangCoBang++;
         }
-        ketQua.SoVung = ngucanh.VariantCount;
+        ketQua.SoVung = ngucanh.ZoneCount;
         (ketQua.Period, ketQua.PeriodText) = NhanKy(ketQua.TieuDe + " " + ketQua.Subtitle);
         if (ketQua.Period == null)
             (ketQua.Period, ketQua.PeriodText) = NhanKy(System.IO.Path.GetFileNameWithoutExtension(duongDan));
@@ -354,7 +354,7 @@ public static class BoDocCongBoGia
             if (bang.ColumnXs.Count == 0 || c.Position - bang.ColumnXs[^1] > 2)
                 bang.ColumnXs.Add(c.Position);
         }
-        bang.TableTop = double.NegativeInfinity;
+        bang.DataTop = double.NegativeInfinity;
         List<CotBang>? cot = null;
         bang.AnchorWord = chu.Where(bang.IsTableMarker).OrderBy(c => c.Tren).FirstOrDefault();
         // A default Chu has a null Text, so this means no "STT" header word was found inside the
@@ -363,7 +363,7 @@ public static class BoDocCongBoGia
         {
             // The header band starts at the highest wide rule between 70 above the STT word and
             // its top edge. If there is no such rule, it starts 2 above the word.
-            double tren = bang.RowLines.Where(bang.IsDataRowLine).Select(c => c.Position).DefaultIfEmpty(bang.AnchorWord.Tren - 2).Min();
+            double tren = bang.RowLines.Where(bang.IsHeaderTopLine).Select(c => c.Position).DefaultIfEmpty(bang.AnchorWord.Tren - 2).Min();
             List<Chu> dauBang = chu.Where(c => c.Tren > tren && c.CenterY < bang.AnchorWord.CenterY + 70 && c.Text.Contains(ChuHangTieuDe, StringComparison.OrdinalIgnoreCase)).ToList();
             double duoi = dauBang.Count > 0 ? dauBang.Max(c => c.Bottom) : bang.AnchorWord.Bottom;
             // The data area starts at the first rule spanning more than half the table width that
@@ -372,8 +372,8 @@ public static class BoDocCongBoGia
             CumDuong? vach = bang.RowLines.FirstOrDefault(c => c.Position >= duoi - 0.5 && c.CoverageRatio(bang.Left, bang.Right) > 0.5);
             if (vach != null)
             {
-                bang.TableTop = vach.Position;
-                cot = DoCotBang(bang.ColumnXs, chu.Where(c => c.CenterY > tren && c.CenterY < bang.TableTop).ToList());
+                bang.DataTop = vach.Position;
+                cot = DoCotBang(bang.ColumnXs, chu.Where(c => c.CenterY > tren && c.CenterY < bang.DataTop).ToList());
             }
         }
         if (cot == null)
@@ -400,7 +400,7 @@ public static class BoDocCongBoGia
         // Row boundaries are rules from the data top down that cover more than 2% of the width.
         // Such short partial rules still count, so merged cells can be found from how little they
         // cover.
-        foreach (CumDuong c in bang.RowLines.Where(bang.IsFooterLine))
+        foreach (CumDuong c in bang.RowLines.Where(bang.IsDataRowLine))
         {
             if (dong.Count == 0 || c.Position - dong[^1] > 1)
                 dong.Add(c.Position);
@@ -455,7 +455,7 @@ public static class BoDocCongBoGia
         bang.ColumnIndexes = cot.Where(c => c.Loai != Cot.PriceZone).Select(bang.ColumnKeyOf).Where(bang.IsValidColumnKey).GroupBy(t => t.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
         List<(int Vung, int O)> vung = cot.Where(c => c.Loai == Cot.PriceZone).Select(bang.ZoneKeyOf).Where(bang.IsValidColumnKey).OrderBy(t => t.Item1).ToList();
         int soVung = vung.Count > 0 ? vung.Max(t => t.Vung) : 0;
-        ngucanh.VariantCount = Math.Max(ngucanh.VariantCount, soVung);
+        ngucanh.ZoneCount = Math.Max(ngucanh.ZoneCount, soVung);
         DongGia? cuoi = null;
         var coCuoi = new HashSet<Cot>();
         for (int hang = 0; hang < soDong; hang++)
@@ -898,7 +898,7 @@ public static class BoDocCongBoGia
     {
         public List<CotBang>? Columns;
         public DongGia? TableLastItem, PreviousRow;
-        public int VariantCount, GroupStart;
+        public int ZoneCount, GroupStart;
         public string MajorGroup = "", Unit = "", Title = "", Group = "";
         public HashSet<Cot> CarryColumns = new();
         public Dictionary<Cot, string> CarryValues = new();
@@ -908,7 +908,7 @@ public static class BoDocCongBoGia
     {
         public double Left, Right;
         public Chu AnchorWord;
-        public double TableTop;
+        public double DataTop;
         public List<CumDuong> RowLines = null!, ColumnLines = null!;
         public int[] GroupParents = [];
         public List<double> ColumnXs = null!;
@@ -917,8 +917,8 @@ public static class BoDocCongBoGia
         public Dictionary<int, string> CellTexts = null!;
 
         public bool IsTableMarker(Chu c) => c.Text.Equals("STT", StringComparison.OrdinalIgnoreCase) && c.CenterX >= Left && c.CenterX <= Right;
-        public bool IsDataRowLine(CumDuong c) => c.Position < AnchorWord.Tren && c.Position > AnchorWord.CenterY - 70 && c.CoverageRatio(Left, Right) > 0.5;
-        public bool IsFooterLine(CumDuong c) => c.Position >= TableTop - 0.5 && c.CoverageRatio(Left, Right) > 0.02;
+        public bool IsHeaderTopLine(CumDuong c) => c.Position < AnchorWord.Tren && c.Position > AnchorWord.CenterY - 70 && c.CoverageRatio(Left, Right) > 0.5;
+        public bool IsDataRowLine(CumDuong c) => c.Position >= DataTop - 0.5 && c.CoverageRatio(Left, Right) > 0.02;
         public CumDuong NearestRow(double y) => RowLines.OrderBy(c => Math.Abs(c.Position - y)).First();
         public CumDuong NearestColumn(double x) => ColumnLines.OrderBy(c => Math.Abs(c.Position - x)).First();
 
