@@ -742,7 +742,7 @@ public static class BoDocCongBoGia
     {
         chu = chu.Replace(" ", "").Replace(".", "");
         if (!ChuSoGia.IsMatch(chu)) return null;
-        if (!long.TryParse(chu.Replace(",", "").Replace(".", ""), out long gia)) return null;
+        if (!long.TryParse(chu, out long gia)) return null;
         return gia;
     }
 

@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             LicenseStore.SaveRegistryValue(remember ? key : null);
             LicenseStore.TryParseLicense(result.ActivationCode, out LicenseRecord record);
             // The record is null when parsing fails, and then the no-expiry text is shown.
-            DateTime? validUntil = record == null ? null : record.ValidUntilDate;
+            DateTime? validUntil = record?.ValidUntilDate;
             string validity = validUntil.HasValue
                 ? $"{AppResources.Dv()}{validUntil.Value.ToString(AppResources.Cp())}{AppResources.an()}"
                 : AppResources.DV();
@@ -178,7 +178,7 @@ public partial class MainWindow : Window
             }
             LicenseStore.SaveLicenseKey(result.ActivationCode);
             LicenseStore.TryParseLicense(result.ActivationCode, out LicenseRecord record);
-            DateTime? validUntil = record == null ? null : record.ValidUntilDate;
+            DateTime? validUntil = record?.ValidUntilDate;
             string validity = validUntil.HasValue
                 ? $"{AppResources.dg()}{validUntil.Value.ToString(AppResources.Cp())}"
                 : AppResources.c();

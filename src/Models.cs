@@ -33,7 +33,7 @@ public sealed class DongGia
     /// One entry per price region, null where a region has no price; length is expected to match
     /// KetQuaDoc.SoVung.
     /// </summary>
-    public System.Collections.Generic.List<long?>? GiaVung { get; set; }
+    public List<long?>? GiaVung { get; set; }
 }
 
 /// <summary>Kết quả đọc toàn bộ file PDF báo giá.</summary>

@@ -35,11 +35,11 @@ public partial class MoiCapNhatWindow : Window
 
 	private void OnCancelClick(object sender, RoutedEventArgs e)
 	{
-		base.DialogResult = false;
+		DialogResult = false;
 	}
 
 	private void OnUpdateClick(object sender, RoutedEventArgs e)
 	{
-		base.DialogResult = true;
+		DialogResult = true;
 	}
 }

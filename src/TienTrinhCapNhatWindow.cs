@@ -29,9 +29,7 @@ public partial class TienTrinhCapNhatWindow : Window
 		TitleText.Text = (release.Name.Length > 0 ? release.Name : AppResources.aD()) + AppResources.Ct() + CapNhatPhanMem.FormatVersion(release.ParsedVersion);
 		TotalLabel.Text = AppResources.CV();
 		StepLabel.Text = AppResources.c();
-		FrameworkElement element = this;
-		RoutedEventHandler value = OnLoaded;
-		element.Loaded += value;
+		Loaded += OnLoaded;
 	}
 
 	private void OnWindowMouseDown(object sender, MouseButtonEventArgs e)
@@ -94,7 +92,7 @@ public partial class TienTrinhCapNhatWindow : Window
 
 	private void OnCloseClick(object sender, RoutedEventArgs e)
 	{
-		base.Close();
+		Close();
 	}
 
 	private async void OnLoaded(object sender, RoutedEventArgs e)
