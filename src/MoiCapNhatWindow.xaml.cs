@@ -19,7 +19,7 @@ public partial class MoiCapNhatWindow : Window
 		TitleText.Text = (release.Name.Length > 0 ? release.Name : AppResources.aD()) + AppResources.Ct() + CapNhatPhanMem.FormatVersion(release.ParsedVersion);
 		NotesText.Text = release.Notes;
 		// An empty notes string collapses the block so no blank gap is left.
-		NotesText.Visibility = ((release.Notes.Length > 0) ? Visibility.Visible : Visibility.Collapsed);
+		NotesText.Visibility = release.Notes.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 		VersionText.Text = AppResources.CU() + CapNhatPhanMem.FormatVersion(CapNhatPhanMem.PhienBanHienTai);
 	}
 

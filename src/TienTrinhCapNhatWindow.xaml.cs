@@ -65,7 +65,7 @@ public partial class TienTrinhCapNhatWindow : Window
 		catch (Exception ex)
 		{
 			// An UnauthorizedAccessException gets a different suffix from every other failure.
-			ShowMessage(success: false, AppResources.dx() + ex.Message + ((ex is UnauthorizedAccessException) ? AppResources.c() : AppResources.dY()));
+			ShowMessage(success: false, AppResources.dx() + ex.Message + (ex is UnauthorizedAccessException ? AppResources.c() : AppResources.dY()));
 			// On failure the window stays open, and this button is the only way out.
 			CloseButton.Visibility = Visibility.Visible;
 		}
